@@ -145,9 +145,9 @@ namespace CleanLite
             SetBusy(true, "checking which official apps are already installed...");
             try
             {
-                await Task.Run(() => _storeEngine.RefreshInstalledStatus());
+                await Task.Run(() => LoadStoreCatalog());
                 RenderStoreList();
-                int installed = _storeApps.Count(a => a.InstalledNow);
+                int installed = _storeApps.Count(IsStoreAppInstalled);
                 _lblStoreSummary.Text = string.Format("检测完成：精选官网库共 {0} 款正版软件，本机已安装 {1} 款，未安装 {2} 款。",
                     _storeApps.Count, installed, _storeApps.Count - installed);
                 SetStatus("store status checked (" + installed + " installed)");

@@ -425,7 +425,7 @@ namespace CleanLite
             {
                 MessageBox.Show("扫描出错：" + ex.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            finally { SetBusy(false); }
+            finally { SetBusy(false, null); }
         }
 
         // ============================================================
@@ -483,7 +483,7 @@ namespace CleanLite
                 SetStatus("cleaned " + summary.DeletedFiles + " files, freed " + FormatHelper.FormatBytes(summary.FreedBytes));
                 MessageBox.Show(_lblJunkSummary.Text, "清理完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            finally { SetBusy(false); }
+            finally { SetBusy(false, null); }
         }
 
         // ============================================================
@@ -521,10 +521,10 @@ namespace CleanLite
                 };
                 // The result is assigned after the await, on the UI thread. Invalidate then
                 // repaints with the new list.
-                _installedApps = await Task.Run(work);
+                _allApps = await Task.Run(work);
                 Invalidate();
             }
-            finally { SetBusy(false); }
+            finally { SetBusy(false, null); }
         }
 
         // ============================================================

@@ -286,7 +286,7 @@ namespace CleanLite
             sideUpdate.Height = UiTheme.S(29);
             sideUpdate.ForeColor = UiTheme.AccentBlue;
             sideUpdate.Location = new Point(sideBackup.Right + UiTheme.S(8), UiTheme.S(38));
-            sideUpdate.Click += delegate { CheckForUpdatesAsync(); };
+            sideUpdate.Click += BtnCheckUpdates_Click;
 
             // 以管理员身份重启
             _btnElevate = isAdmin

@@ -66,7 +66,7 @@ namespace CleanLite
             }
             finally
             {
-                SetBusy(false);
+                SetBusy(false, null);
             }
         }
         #endregion
@@ -78,14 +78,13 @@ namespace CleanLite
             SetBusy(true, "scanning startup entries & logon tasks...");
             try
             {
-                var list = await Task.Run(() => _startupEngine.LoadStartupItems());
+                var list = await Task.Run(() => DoStartupScan());
                 _allStartups = list;
                 RenderStartupList();
 
                 int enabled = _allStartups.Count(i => i.IsEnabled);
-                // Any confidence other than the exact official-signature string counts as a
-                // warning, as does any disabled item.
-                int warnings = _allStartups.Count(i => i.Confidence != "官方签名" || i.Status == "禁用");
+                // Any risky item counts as a warning, as does any disabled item.
+                int warnings = _allStartups.Count(i => IsStartupRisky(i) || !IsStartupEnabled(i));
                 _lblStartupSummary.Text = $"扫描完成：共 {_allStartups.Count} 个启动项 · 已启用 {enabled} 个 · 已禁用 {_allStartups.Count - enabled} 个 · 需留意 {warnings} 个（双击切换）";
                 // An empty badge text hides the count when nothing is enabled.
                 _navStartup.BadgeText = enabled > 0 ? enabled.ToString() : "";
@@ -99,7 +98,7 @@ namespace CleanLite
             }
             finally
             {
-                SetBusy(false);
+                SetBusy(false, null);
             }
         }
         #endregion
@@ -116,7 +115,7 @@ namespace CleanLite
 
                 // Busy is cleared before any dialog so the form stays usable while it waits for an
                 // answer. The finally block clears it again for the exception path.
-                SetBusy(false);
+                SetBusy(false, null);
 
                 if (!res.Success)
                 {
@@ -144,7 +143,7 @@ namespace CleanLite
                         // The out values are filled on the worker thread and read only after the
                         // await.
                         bool ok = await Task.Run(delegate { return _updateEngine.ApplyRulesUpdate(res.Manifest, out updated, out resultMsg); });
-                        SetBusy(false);
+                        SetBusy(false, null);
                         if (ok)
                         {
                             // After a successful update, the rules and both views are reloaded so
@@ -174,7 +173,7 @@ namespace CleanLite
             }
             finally
             {
-                SetBusy(false);
+                SetBusy(false, null);
             }
         }
         #endregion
@@ -192,7 +191,7 @@ namespace CleanLite
 
             try
             {
-                HardwareReport report = await Task.Run(delegate { return HardwareManager.GetHardwareInfo(); });
+                HardwareReport report = await Task.Run(delegate { return DoCollectHardware(); });
                 ApplyHardwareReport(report);
                 SetStatus($"hardware profile ready — {report.CpuName}");
             }
@@ -245,7 +244,7 @@ namespace CleanLite
             {
                 // Clearing the field leaves it null whenever no scan is running.
                 _activeCts = null;
-                SetBusy(false);
+                SetBusy(false, null);
             }
         }
         #endregion

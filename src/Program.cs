@@ -105,49 +105,6 @@ namespace CleanLite
         }
 
         // ============================================================
-        // 检查更新
-        // ============================================================
-        private async void CheckForUpdatesAsync()
-        {
-            string versionUrl = new RigorousConfig().VersionUrl;
-            UpdateChecker checker = new UpdateChecker();
-            checker.CurrentVersion = Application.ProductVersion;
-            string baseDir = SafetyGuard.BaseDir;
-
-            try
-            {
-                // This method is async void, so anything thrown here would escape to the UI
-                // thread. The catch below keeps update checking from taking the app down.
-                UpdateInfo info = await checker.CheckForUpdatesAsync(versionUrl);
-                // A successful check with an update opens the dialog. A successful check without
-                // one only sets the status. A message containing the not-configured marker is
-                // logged and otherwise ignored. Anything else is shown as a failure.
-                if (info != null && info.HasUpdate && info.Success)
-                {
-                    UpdateNotificationForm updateForm = new UpdateNotificationForm(info, checker, baseDir);
-                    updateForm.ShowDialog(this);
-                }
-                else if (info != null && info.Success && !info.HasUpdate)
-                {
-                    SetStatus("当前已是最新版本 v" + Application.ProductVersion);
-                }
-                else if (info != null && info.Message != null && info.Message.Contains("未配置"))
-                {
-                    SymerelLog.Info("CheckUpdate", "自动安静放行：" + info.Message);
-                }
-                else
-                {
-                    SetStatus("检查更新失败：" + (info != null ? info.Message : "未知错误"));
-                }
-            }
-            catch (Exception ex)
-            {
-                SymerelLog.Error("CheckUpdate", "在线检查更新线程抛出异常: " + ex.Message);
-                SetStatus("检查更新出错：" + ex.Message);
-            }
-        }
-
-        // ============================================================
         // 用记事本打开本地规则文件
         // ============================================================
         private void OpenRuleFile(string fileName)
@@ -500,7 +457,7 @@ namespace CleanLite
             {
                 // BuildReport runs on a pool thread. Execution resumes on the UI thread, which
                 // lets ApplyHardwareReport touch controls directly.
-                HardwareReport report = await Task.Run(delegate { return HardwareMonitor.BuildReport(); });
+                HardwareReport report = await Task.Run(delegate { return DoCollectHardware(); });
                 ApplyHardwareReport(report);
                 SetStatus("硬件配置读取完成");
             }

@@ -27,6 +27,19 @@ namespace CleanLite
             return list;
         }
 
+        /// <summary>读取已装软件；需要深度体检时用同一份系统快照为每款软件打分。</summary>
+        public List<InstalledApp> ScanInstalledApps(StartupManagerEngine startupEngine, bool withDeepRogueAudit)
+        {
+            List<InstalledApp> apps = LoadInstalledApps();
+            if (withDeepRogueAudit)
+            {
+                RogueDetectorEngine rogue = new RogueDetectorEngine();
+                RogueDetectorEngine.SystemAuditSnapshot snapshot = rogue.BuildSnapshot(startupEngine);
+                foreach (InstalledApp app in apps) app.Risk = rogue.EvaluateApp(app, snapshot);
+            }
+            return apps;
+        }
+
         private void ReadUninstallKey(RegistryKey root, string hiveLabel, string subKeyPath, List<InstalledApp> list, HashSet<string> dedup)
         {
             try

@@ -154,104 +154,6 @@ namespace CleanLite
             _lvJunk.Items.Add(li);
         }
 
-        private async void RunJunkScanAsync()
-        {
-            _btnJunkScan.Enabled = false;
-            _btnJunkClean.Enabled = false;
-            // The rows are cleared while the scan runs and rebuilt from _junkItems afterwards, so
-            // the list never shows half-updated counts.
-            _lvJunk.Items.Clear();
-            _lblJunkSummary.Text = "正在全力扫描垃圾文件，请稍候...";
-
-            // ScanAll runs on a pool thread and fills the FileCount and TotalBytes of the items in
-            // _junkItems. Controls may only be touched through Invoke until the await returns.
-            await Task.Run(() =>
-            {
-                _junkEngine.ScanAll(_junkItems, (current, total) =>
-                {
-                    // Invoke is synchronous, so the worker waits for each label update before it
-                    // scans the next rule.
-                    this.Invoke((Action)(() =>
-                    {
-                        // The guard lets a final report with current equal to total pass without
-                        // indexing past the end of _junkItems. Progress indices are read as
-                        // positions in _junkItems.
-                        if (current < total)
-                        {
-                            string ruleName = _junkItems[current].Rule.name;
-                            _lblJunkSummary.Text = string.Format("系统极速扫描中 [{0}/{1}]：{2}", current + 1, total, ruleName);
-                        }
-                    }));
-                });
-            });
-
-            // Rows are re-added in _junkItems order so that each row index matches its item and
-            // the zebra striping stays in step.
-            int i = 0;
-            foreach (JunkScanItem it in _junkItems) AddJunkListItem(it, i++);
-
-            long bytes = _junkItems.Sum(x => x.TotalBytes);
-            int files = _junkItems.Sum(x => x.FileCount);
-            _lblJunkSummary.Text = string.Format("扫描完成，找到 {0}，可安全清理大量无用垃圾。", FormatHelper.FormatBytes(bytes));
-            _btnJunkScan.Enabled = true;
-            // Cleaning is offered only when the scan found at least one file.
-            _btnJunkClean.Enabled = files > 0;
-            UpdateStatus();
-        }
-
-        private async void RunJunkCleanAsync()
-        {
-            // The selection comes from the items' Selected flags. An empty selection stops here
-            // before any confirmation.
-            List<JunkScanItem> selected = _junkItems.Where(x => x.Selected).ToList();
-            if (selected.Count == 0)
-            {
-                MessageBox.Show("请至少勾选一个清理项目。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                return;
-            }
-
-            // The extra warning line appears only when at least one selected rule has danger set.
-            string riskDanger = selected.Exists(x => x.Rule.danger) ? "包含按需勾选项，可能清理预设存储/备份内容。\r\n" : "";
-            if (MessageBox.Show("将执行清理删除操作（进入回收站，可放心安全恢复）：\r\n" + riskDanger + "\r\n是否确认清理？",
-                "确认清理垃圾", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-
-            _btnJunkScan.Enabled = false;
-            _btnJunkClean.Enabled = false;
-            _lblJunkSummary.Text = "正在清理选中的垃圾文件...";
-
-            await Task.Run(() =>
-            {
-                // A failing item is logged and skipped, so one bad rule does not stop the rest
-                // from being cleaned.
-                foreach (JunkScanItem it in selected)
-                {
-                    try
-                    {
-                        _junkEngine.CleanItem(it);
-                    }
-                    catch (Exception ex)
-                    {
-                        // AddLog runs on the UI thread because this loop is on a pool thread.
-                        this.Invoke((Action)(() => AddLog("清理项出错 " + it.Rule.name + ": " + ex.Message)));
-                    }
-                }
-            });
-
-            // Each item counts its CleanedBytes when that is positive, otherwise its scanned
-            // TotalBytes. For example, one item that cleaned 30 MB and one that cleaned 0 with 12
-            // MB scanned add up to 42 MB.
-            long freed = selected.Sum(x => x.CleanedBytes > 0 ? x.CleanedBytes : x.TotalBytes);
-            AddLog("垃圾清理执行完毕。共释放磁盘空间：" + FormatHelper.FormatBytes(freed));
-            AddHistory("Junk", "清理垃圾", FormatHelper.FormatBytes(freed), "success", "完成清理");
-
-            // Resetting the view clears the scan counts. The clean button stays disabled until the
-            // next scan.
-            LoadInitialJunkRuleView();
-            _lblJunkSummary.Text = "清理完成！成功释放磁盘空间：" + FormatHelper.FormatBytes(freed);
-            _btnJunkScan.Enabled = true;
-            UpdateStatus();
-        }
-
         // --- 标签三：软件卸载管家 ---
         private Panel BuildAppsPage()
         {
@@ -275,7 +177,7 @@ namespace CleanLite
             _cboAppSort.SelectedIndexChanged += (s, e) => RenderAppList();
 
             _btnAppUninstall = UiTheme.CreateSmallDangerButton("卸载并清残留", 104); _btnAppUninstall.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnAppUninstall.Click += (s, e) => UninstallSelectedAppAsync();
-            _btnAppResidual = UiTheme.CreateSmallSecondaryButton("深度扫描残留", 100); _btnAppResidual.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnAppResidual.Click += (s, e) => ScanResidualsOnlyForSelectedAppAsync();
+            _btnAppResidual = UiTheme.CreateSmallSecondaryButton("深度扫描残留", 100); _btnAppResidual.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnAppResidual.Click += (s, e) => RunManualResidualClean();
             _btnAppEvidence = UiTheme.CreateSmallSecondaryButton("流氓体检详情", 100); _btnAppEvidence.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnAppEvidence.Click += (s, e) => ShowSelectedAppEvidence();
             _btnAppOpenDir = UiTheme.CreateSmallSecondaryButton("打开目录", 74); _btnAppOpenDir.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnAppOpenDir.Click += (s, e) => OpenSelectedAppFolder();
 
@@ -309,48 +211,6 @@ namespace CleanLite
             root.Controls.Add(toolbar);
             root.Controls.Add(header);
             return root;
-        }
-
-        /// <summary>
-        /// Every call shown here passes false, so the deep rogue analysis runs only when a caller
-        /// asks for it.
-        /// </summary>
-        private async void ScanAppsAsync(bool withDeepRogueAudit)
-        {
-            _lvApps.Items.Clear();
-            _lblAppSummary.Text = "正在全力扫描当前电脑已安装的应用程序列表，请稍候...";
-
-            await Task.Run(() =>
-            {
-                // The installed-program list is read on a pool thread and replaces _allApps as a
-                // whole.
-                _allApps = _rogueEngine.ScanInstalledApps();
-            });
-
-            if (withDeepRogueAudit)
-            {
-                await _rogueEngine.RunDeepAnalysisAsync(_allApps, (cur, total) =>
-                {
-                    // Any failure while showing progress is ignored so that the analysis itself
-                    // keeps running.
-                    try
-                    {
-                        this.Invoke((Action)(() =>
-                        {
-                            string appName = _allApps[cur].DisplayName;
-                            // Names longer than 15 characters are cut to 14 plus an ellipsis. A
-                            // 20-character name shows its first 14 characters followed by "……".
-                            if (appName.Length > 15) appName = appName.Substring(0, 14) + "……";
-                            _lblAppSummary.Text = string.Format("深度流氓体检中 [{0}/{1}]：分析进程和开机自启：{2}", cur + 1, total, appName);
-                        }));
-                    }
-                    catch { }
-                });
-            }
-
-            RenderAppList();
-            _btnAppScan.Enabled = true;
-            UpdateStatus();
         }
 
         private void RenderAppList()
@@ -463,90 +323,6 @@ namespace CleanLite
                 return;
             }
             await RunUninstallFlowAsync(app);
-        }
-
-        private async Task RunUninstallFlowAsync(InstalledApp app)
-        {
-            // Any answer other than Yes aborts before anything is uninstalled.
-            if (MessageBox.Show(string.Format("您即将全自动卸载软件：【{0}】。\r\n落影电脑管家将：\r\n1. 触发官方标准卸载命令。\r\n2. 拦截全幅广告/自动弹出页面窗口。\r\n3. 静默清理安装目录、残留注册表键值和开机自启项。\r\n\r\n确认一键全自动卸载吗？", app.DisplayName),
-                "执行一键卸载", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-
-            // The uninstall button is disabled only while this flow runs and is re-enabled once
-            // the report has been shown.
-            _btnAppUninstall.Enabled = false;
-            _lblAppSummary.Text = string.Format("正在全自动卸载应用与残留：{0} ...", app.DisplayName);
-
-            RogueUninstallResult result = await _rogueEngine.UninstallAppAggressive(app);
-
-            AddLog("卸载执行报告:\r\n" + result.Report);
-            StringBuilder sb = new StringBuilder();
-            sb.AppendLine("【" + app.DisplayName + "】卸载并自适应清理结果：");
-            sb.AppendLine();
-            sb.AppendLine("成功卸载程序: " + (result.UninstallerSuccess ? "是" : "否"));
-            if (!string.IsNullOrEmpty(result.UninstallerMessage)) sb.AppendLine("详情: " + result.UninstallerMessage);
-            sb.AppendLine();
-            sb.AppendLine("发现残留病灶项: " + result.FoundLeftovers.Count + " 项");
-            sb.AppendLine("成功清除残留: " + result.LeftoversRemoved + " 项");
-            sb.AppendLine("强制清理残留注册表/文件夹: " + result.LeftoversFailed + " 项");
-
-            if (result.FoundLeftovers.Count > 0)
-            {
-                sb.AppendLine("\r\n已清理的残留路径示例:");
-                // At most 8 leftover entries are listed. The totals above count all of them.
-                for (int i = 0; i < Math.Min(result.FoundLeftovers.Count, 8); i++)
-                    sb.AppendLine("  - " + result.FoundLeftovers[i].Description + " (" + result.FoundLeftovers[i].Path + ")");
-            }
-
-            MessageBox.Show(sb.ToString(), "卸载及残留清理报告", MessageBoxButtons.OK, MessageBoxIcon.Information);
-
-            _lblAppSummary.Text = "软件卸载清理完成！";
-            _btnAppUninstall.Enabled = true;
-            // The list is rescanned so the removed program drops out. The call is not awaited and
-            // skips the deep analysis.
-            ScanAppsAsync(false);
-        }
-
-        private async void ScanResidualsOnlyForSelectedAppAsync()
-        {
-            InstalledApp app = GetSelectedApp(_lvApps);
-            if (app == null) { MessageBox.Show("请先选中要扫描残留的软件。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk); return; }
-
-            _btnAppResidual.Enabled = false;
-            _lblAppSummary.Text = "正在进行深度全盘检索残留文件和注册表键：" + app.DisplayName;
-
-            // The residual scan runs on a pool thread. Its result is used only after the await,
-            // back on the UI thread.
-            List<ResidualItem> resList = await Task.Run(() => ResidualCleaner.DeepResidualScan(app));
-
-            if (resList.Count == 0)
-            {
-                MessageBox.Show(string.Format("深度扫描完成！均未在系统中发现【{0}】的残留文件或空注册表！", app.DisplayName), "扫描结果", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
-            else
-            {
-                StringBuilder sb = new StringBuilder();
-                sb.AppendLine(string.Format("深度扫描完成，发现【{0}】的 {1} 项残留病灶：", app.DisplayName, resList.Count));
-                // Only the first 10 findings are listed, followed by a note when more exist.
-                for (int i = 0; i < Math.Min(resList.Count, 10); i++)
-                    sb.AppendLine(string.Format("  [{0}]: {1}", resList[i].Type, resList[i].Description));
-                if (resList.Count > 10) sb.AppendLine("... 更多项不再显示");
-
-                if (MessageBox.Show(sb.ToString() + "\r\n是否立即一键清理全部残留文件及垃圾键？", "发现残留提示", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                {
-                    // The count includes only items for which RemoveResidual returned true. It is
-                    // written inside the task and read after the await.
-                    int freed = 0;
-                    await Task.Run(() =>
-                    {
-                        foreach (ResidualItem item in resList) { if (ResidualCleaner.RemoveResidual(item)) freed++; }
-                    });
-                    AddLog("甩干残留键" + freed + "个: " + app.DisplayName);
-                    MessageBox.Show(string.Format("清理完毕！成功从电脑中甩干了 {0} 个应用残留痕迹。", freed), "清理成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }
-            }
-
-            _lblAppSummary.Text = "残留扫描完成。";
-            _btnAppResidual.Enabled = true;
         }
 
         // --- 标签四：软件安装应用商店 ---
