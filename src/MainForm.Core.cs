@@ -93,8 +93,8 @@ namespace CleanLite
         private DoubleBufferedListView _lvStartup;
 
         // 系统工具箱 / 空间分析
-        private Panel _toolboxScrollHost, _toolboxToolsTab, _toolboxDiskTab;
-        private RoundedButton _btnTweakClassicMenu, _btnTweakFileExt;
+        private Panel _toolboxScrollHost, _toolboxDiskTab;
+        private RoundedButton _btnToolboxTabTools, _btnToolboxTabDisk, _btnTweakClassicMenu, _btnTweakFileExt;
         private ComboBox _cboDiskTarget, _cboDiskThreshold;
         private RoundedButton _btnDiskScan, _btnDiskChooseDir;
         private Label _lblDiskSummary;
