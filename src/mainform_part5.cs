@@ -333,7 +333,7 @@ namespace CleanLite
             Panel header = CreatePageHeader("软件安装（全官网正版源）", "所有软件均直接从官方网站实时抓取最新安装包或经微软官方 Winget 源安装，绝无第三方高速下载器捆绑。", out _lblStoreSummary);
             _btnStoreScanStatus = UiTheme.CreatePrimaryButton("开始扫描本机状态", 136);
             _btnStoreEditCatalog = UiTheme.CreateSecondaryButton("自定义官网库", 116);
-            _btnStoreScanStatus.Click += (s, e) => ScanStoreInstalledStatusAsync();
+            _btnStoreScanStatus.Click += (s, e) => RefreshStoreStatusAsync();
             _btnStoreEditCatalog.Click += (s, e) => OpenRuleFile("software_store.json");
             header.Controls.Add(_btnStoreScanStatus);
             header.Controls.Add(_btnStoreEditCatalog);
@@ -353,7 +353,7 @@ namespace CleanLite
             _cboStoreCategory.SelectedIndex = 0;
             _cboStoreCategory.SelectedIndexChanged += (s, e) => RenderStoreList();
 
-            _btnStoreDownloadInstall = UiTheme.CreateSmallPrimaryButton("官网抓取下载安装", 126); _btnStoreDownloadInstall.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnStoreDownloadInstall.Click += (s, e) => DownloadAndInstallSelectedOfficialAppAsync();
+            _btnStoreDownloadInstall = UiTheme.CreateSmallPrimaryButton("官网抓取下载安装", 126); _btnStoreDownloadInstall.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnStoreDownloadInstall.Click += (s, e) => InstallSelectedOfficialAsync();
             _btnStoreWingetInstall = UiTheme.CreateSmallSecondaryButton("微软Winget安装", 112); _btnStoreWingetInstall.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnStoreWingetInstall.Click += (s, e) => WingetInstallSelectedOfficialApp();
             _btnStoreOpenOfficial = UiTheme.CreateSmallSecondaryButton("直达官方网站", 98); _btnStoreOpenOfficial.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4)); _btnStoreOpenOfficial.Click += (s, e) => OpenSelectedOfficialWebsite();
             _btnStoreOpenDownloadDir = UiTheme.CreateSmallSecondaryButton("下载目录", 76); _btnStoreOpenDownloadDir.Margin = new Padding(0, 0, 0, UiTheme.S(4));
@@ -378,7 +378,7 @@ namespace CleanLite
             _lvStore.Columns.Add("获取方式", UiTheme.S(115));
             _lvStore.Columns.Add("软件简介", UiTheme.S(275));
 
-            _lvStore.DoubleClick += (s, e) => DownloadAndInstallSelectedOfficialAppAsync();
+            _lvStore.DoubleClick += (s, e) => InstallSelectedOfficialAsync();
 
             root.Controls.Add(_lvStore);
             root.Controls.Add(toolbar);
