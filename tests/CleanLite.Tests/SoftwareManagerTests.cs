@@ -52,18 +52,6 @@ namespace CleanLite.Tests
             }
         }
 
-        // A minimal MS-SHLLINK file: header with HasLinkInfo, LinkInfo with LocalBasePath.
-        private static void WriteShortcut(string lnkPath, string target)
-        {
-            byte[] basePath = Encoding.ASCII.GetBytes(target + "\0");
-            using (var w = new BinaryWriter(File.Create(lnkPath)))
-            {
-                w.Write(0x4C); w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray()); w.Write(0x02); w.Write(new byte[0x4C - 24]);
-                w.Write(0x1C + basePath.Length); w.Write(0x1C); w.Write(1); w.Write(0); w.Write(0x1C); w.Write(0); w.Write(0);
-                w.Write(basePath); w.Write(0);
-            }
-        }
-
         private static void Schtasks(string args)
         {
             using (Process p = Process.Start(new ProcessStartInfo("schtasks.exe", args) { UseShellExecute = false })) p.WaitForExit();
@@ -82,7 +70,7 @@ namespace CleanLite.Tests
                 Directory.CreateDirectory(installDir);
                 File.WriteAllText(Path.Combine(installDir, "main.exe"), "MZ");
                 Directory.CreateDirectory(desktop);
-                WriteShortcut(lnk, Path.Combine(installDir, "main.exe"));
+                StartupRogueTests.WriteLnk(lnk, Path.Combine(installDir, "main.exe"), null);
                 SetValues(Registry.CurrentUser, Uninstall + "\\" + _id, "DisplayName", _id + " App", "InstallLocation", installDir);
                 SetValues(Registry.CurrentUser, @"Software\" + _id, "Theme", "dark");
                 string exe = "\"" + Path.Combine(installDir, "main.exe") + "\"";

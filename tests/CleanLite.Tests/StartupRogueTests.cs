@@ -97,7 +97,7 @@ namespace CleanLite.Tests
         }
 
         /// <summary>A minimal MS-SHLLINK file: header, LinkInfo with LocalBasePath, optional arguments.</summary>
-        private static void WriteLnk(string path, string target, string arguments)
+        internal static void WriteLnk(string path, string target, string arguments)
         {
             byte[] basePath = Encoding.ASCII.GetBytes(target + "\0");
             const int head = 0x1C, volume = 0x11;
