@@ -455,8 +455,8 @@ namespace CleanLite
 
             try
             {
-                // BuildReport runs on a pool thread. Execution resumes on the UI thread, which
-                // lets ApplyHardwareReport touch controls directly.
+                // DoCollectHardware runs on a pool thread. Execution resumes on the UI thread,
+                // which lets ApplyHardwareReport touch controls directly.
                 HardwareReport report = await Task.Run(delegate { return DoCollectHardware(); });
                 ApplyHardwareReport(report);
                 SetStatus("硬件配置读取完成");

@@ -323,7 +323,7 @@ namespace CleanLite
             {
                 foreach (StartupItem item in snapshot.StartupItems)
                 {
-                    if (item.IsEnabled && !string.IsNullOrEmpty(item.TargetFilePath) && item.TargetFilePath.StartsWith(installPath, StringComparison.OrdinalIgnoreCase))
+                    if (item.IsEnabled && !string.IsNullOrEmpty(item.TargetFilePath) && item.TargetFilePath.StartsWith(installPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         regCount++;
                 }
 
@@ -331,13 +331,13 @@ namespace CleanLite
                 {
                     // A task counts if the install path appears anywhere in its command. Run-key
                     // targets and service paths must start with it.
-                    if (task.IsEnabled && !string.IsNullOrEmpty(task.TaskToRun) && task.TaskToRun.IndexOf(installPath, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (task.IsEnabled && !string.IsNullOrEmpty(task.TaskToRun) && task.TaskToRun.IndexOf(installPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0)
                         taskCount++;
                 }
 
                 foreach (string svcPath in snapshot.ServicePaths)
                 {
-                    if (svcPath.StartsWith(installPath, StringComparison.OrdinalIgnoreCase))
+                    if (svcPath.StartsWith(installPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         svcCount++;
                 }
             }

@@ -454,10 +454,10 @@ namespace CleanLite
             error = string.Empty;
             if (string.IsNullOrEmpty(fullRegPath)) { error = "路径为空"; return false; }
 
-            // A path needs a hive plus at least three key levels. "HKCU\Software\X" has three
-            // parts and is refused, while "HKCU\Software\Vendor\App" is allowed.
+            // A path needs a hive plus at least two key levels. "HKCU\Software" has two parts and
+            // is refused, while "HKCU\Software\App" is allowed.
             string[] parts = fullRegPath.Split('\\');
-            if (parts.Length < 4)
+            if (parts.Length < 3)
             {
                 error = "受保护的核心注册表节点，禁止删除";
                 Log("BLOCKED_REG", fullRegPath);

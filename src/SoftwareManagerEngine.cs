@@ -336,7 +336,7 @@ namespace CleanLite
                 try
                 {
                     var allStartups = startupEngine.LoadAllStartupItems();
-                    var associated = allStartups.Where(s => !string.IsNullOrEmpty(s.TargetFilePath) && s.TargetFilePath.StartsWith(normInstall, StringComparison.OrdinalIgnoreCase)).ToList();
+                    var associated = allStartups.Where(s => !string.IsNullOrEmpty(s.TargetFilePath) && s.TargetFilePath.StartsWith(normInstall + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).ToList();
                     foreach (var ass in associated)
                     {
                         residuals.Add(new ResidualItem
@@ -353,7 +353,7 @@ namespace CleanLite
                     var tasks = startupEngine.QueryNonMicrosoftScheduledTasks();
                     foreach (var tk in tasks)
                     {
-                        if (!string.IsNullOrEmpty(tk.TaskToRun) && tk.TaskToRun.IndexOf(normInstall, StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (!string.IsNullOrEmpty(tk.TaskToRun) && tk.TaskToRun.IndexOf(normInstall + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             if (!residuals.Any(r => r.Kind == ResidualKind.ScheduledTask && r.PathOrKey.Equals(tk.TaskName, StringComparison.OrdinalIgnoreCase)))
                             {
@@ -393,7 +393,7 @@ namespace CleanLite
                             if (string.IsNullOrEmpty(target)) continue;
                             
                             // Without a usable install location, no shortcut matches.
-                            bool match = (!string.IsNullOrEmpty(installNorm) && installNorm.Length > 6 && target.StartsWith(installNorm, StringComparison.OrdinalIgnoreCase));
+                            bool match = (!string.IsNullOrEmpty(installNorm) && installNorm.Length > 6 && target.StartsWith(installNorm + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
                             if (match && !seen.Contains(lnk)) 
                             {

@@ -9,6 +9,7 @@ using Xunit;
 namespace CleanLite.Tests
 {
     // Seeds Mono's registry and files, so these run under stubs/env (reg.exe for the backups).
+    [Collection("Rules")]
     public class SoftwareManagerTests
     {
         private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
@@ -60,10 +61,10 @@ namespace CleanLite.Tests
         [Fact]
         public void ResidualsOfAnUninstalledAppAreFoundAndCleanedWithRegistryBackup()
         {
-            string installDir = Path.Combine(Path.GetTempPath(), _id);
+            string installDir = Path.Combine(Path.GetTempPath(), _id), sibling = installDir + "2";
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             bool madeDesktop = !Directory.Exists(desktop);
-            string lnk = Path.Combine(desktop, _id + ".lnk");
+            string lnk = Path.Combine(desktop, _id + ".lnk"), siblingLnk = Path.Combine(desktop, _id + "2.lnk");
             string run = @"Software\Microsoft\Windows\CurrentVersion\Run", task = "\\" + _id + "\\Updater";
             try
             {
@@ -71,6 +72,10 @@ namespace CleanLite.Tests
                 File.WriteAllText(Path.Combine(installDir, "main.exe"), "MZ");
                 Directory.CreateDirectory(desktop);
                 StartupRogueTests.WriteLnk(lnk, Path.Combine(installDir, "main.exe"), null);
+                // Another program in a sibling folder whose name starts with this one's.
+                Directory.CreateDirectory(sibling);
+                StartupRogueTests.WriteLnk(siblingLnk, Path.Combine(sibling, "main.exe"), null);
+                SetValues(Registry.CurrentUser, run, _id + "2", Path.Combine(sibling, "main.exe"));
                 SetValues(Registry.CurrentUser, Uninstall + "\\" + _id, "DisplayName", _id + " App", "InstallLocation", installDir);
                 SetValues(Registry.CurrentUser, @"Software\" + _id, "Theme", "dark");
                 string exe = "\"" + Path.Combine(installDir, "main.exe") + "\"";
@@ -87,16 +92,20 @@ namespace CleanLite.Tests
                 Assert.Contains(residuals, r => r.Kind == ResidualKind.Shortcut && r.PathOrKey == lnk);
                 Assert.Contains(residuals, r => r.Kind == ResidualKind.StartupEntry && r.PathOrKey.EndsWith(@"\Run\" + _id, StringComparison.OrdinalIgnoreCase));
                 Assert.Contains(residuals, r => r.Kind == ResidualKind.ScheduledTask && r.PathOrKey == task);
+                Assert.DoesNotContain(residuals, r => r.PathOrKey == siblingLnk || r.PathOrKey.EndsWith(@"\Run\" + _id + "2", StringComparison.OrdinalIgnoreCase));
 
                 System.Collections.Generic.List<string> messages;
                 engine.CleanResiduals(residuals, false, false, startup, out messages);
                 using (RegistryKey k = Registry.CurrentUser.OpenSubKey(app.RegistrySubKey)) Assert.Null(k);
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\" + _id)) Assert.Null(k);
                 Assert.False(File.Exists(lnk));
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run)) Assert.Null(k.GetValue(_id));
+                Assert.True(File.Exists(siblingLnk));
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run)) Assert.Equal(new object[] { null, Path.Combine(sibling, "main.exe") }, new[] { k.GetValue(_id), k.GetValue(_id + "2") });
                 Assert.DoesNotContain(startup.QueryNonMicrosoftScheduledTasks(), t => t.TaskName == task);
-                string backup = Directory.GetFiles(SafetyGuard.BackupDir, "reg_*.reg").Single(f => f.IndexOf(_id, StringComparison.OrdinalIgnoreCase) >= 0);
-                string text = File.ReadAllText(backup);
-                File.Delete(backup);
+                string[] backups = Directory.GetFiles(SafetyGuard.BackupDir, "reg_*_" + _id + ".reg");
+                string text = File.ReadAllText(backups.Single(f => f.Contains("_Uninstall_")));
+                foreach (string f in backups) File.Delete(f);
+                Assert.Contains(backups, f => f.EndsWith("_HKCU_SOFTWARE_" + _id + ".reg", StringComparison.Ordinal));
                 Assert.StartsWith("Windows Registry Editor Version 5.00", text);
                 Assert.Contains("\"InstallLocation\"=\"" + installDir.Replace("\\", "\\\\") + "\"", text);
             }
@@ -104,11 +113,11 @@ namespace CleanLite.Tests
             {
                 Registry.CurrentUser.DeleteSubKeyTree(Uninstall + "\\" + _id, false);
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\" + _id, false);
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run, true)) if (k != null) k.DeleteValue(_id, false);
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run, true)) if (k != null) { k.DeleteValue(_id, false); k.DeleteValue(_id + "2", false); }
                 Schtasks("/delete /tn \"" + task + "\" /f");
-                if (File.Exists(lnk)) File.Delete(lnk);
+                foreach (string f in new[] { lnk, siblingLnk }) if (File.Exists(f)) File.Delete(f);
                 if (madeDesktop && Directory.Exists(desktop) && !Directory.EnumerateFileSystemEntries(desktop).Any()) Directory.Delete(desktop);
-                if (Directory.Exists(installDir)) Directory.Delete(installDir, true);
+                foreach (string d in new[] { installDir, sibling }) if (Directory.Exists(d)) Directory.Delete(d, true);
             }
         }
 
