@@ -6,12 +6,13 @@ using Xunit;
 
 namespace CleanLite.Tests
 {
-    // Runs alone: it swaps the program's rules file and points the recycle bin (stubs/env's
+    // The test classes that read or write the output folder's rules/ run alone, one at a time.
+    // JunkCleanerTests swaps the program's rules file and points the recycle bin (stubs/env's
     // shell32 stand-in: $XDG_DATA_HOME/Trash) at a folder of its own, both restored afterwards.
-    [CollectionDefinition("JunkCleaner", DisableParallelization = true)]
-    public class JunkCleanerCollection { }
+    [CollectionDefinition("Rules", DisableParallelization = true)]
+    public class RulesCollection { }
 
-    [Collection("JunkCleaner")]
+    [Collection("Rules")]
     public class JunkCleanerTests
     {
         private static string Old(string path, int bytes)

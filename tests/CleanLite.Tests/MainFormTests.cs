@@ -5,6 +5,7 @@ using Xunit;
 
 namespace CleanLite.Tests
 {
+    [Collection("Rules")]
     public class MainFormTests
     {
         [Fact]

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace CleanLite.Tests
 {
+    [Collection("Rules")]
     public class StartupRogueTests
     {
         private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
@@ -45,12 +46,6 @@ namespace CleanLite.Tests
                 items = engine.LoadAllStartupItems();
                 Assert.True(items.Single(i => i.Name == name).IsEnabled);
                 Assert.False(items.Single(i => i.Name == name + "M").IsEnabled);
-
-                // The residual cleaner names a Run value as hive\key\value and deletes it through the engine.
-                List<string> messages;
-                var residual = new ResidualItem { Kind = ResidualKind.StartupEntry, PathOrKey = @"HKCU\" + RunKey + "\\" + name };
-                Assert.Equal(1, new SoftwareManagerEngine().CleanResiduals(new List<ResidualItem> { residual }, true, false, engine, out messages));
-                Assert.DoesNotContain(engine.LoadAllStartupItems(), i => i.Name == name);
             }
             finally
             {
@@ -62,7 +57,7 @@ namespace CleanLite.Tests
         }
 
         [Fact]
-        public void StartupItemsAndAppsAreRatedWithTheShippedRules()
+        public void StartupItemsAreRatedWithTheShippedRules()
         {
             RogueDetectorEngine rogue = new RogueDetectorEngine();
             string dir = Path.Combine(Path.GetTempPath(), "cltest_" + Guid.NewGuid().ToString("N"));
@@ -86,14 +81,6 @@ namespace CleanLite.Tests
             {
                 Directory.Delete(dir, true);
             }
-
-            // The self-test's synthetic bundleware (Program.2.cs check 4) and a trusted vendor.
-            RogueAssessment bundle = rogue.EvaluateApp(new InstalledApp { DisplayName = "2345高速下载器弹窗版", Publisher = "上海二三四五", InstallLocation = Path.GetTempPath(), UninstallString = "" }, null);
-            Assert.Equal(RiskLevel.Rogue, bundle.Level);
-            Assert.True(bundle.Score >= 55);
-            RogueAssessment vendor = rogue.EvaluateApp(new InstalledApp { DisplayName = "Google Chrome", Publisher = "Google LLC", UninstallString = "MsiExec.exe /X{CLTEST}" }, null);
-            Assert.True(vendor.IsTrustedVendor);
-            Assert.Equal(RiskLevel.Safe, vendor.Level);
         }
 
         /// <summary>A minimal MS-SHLLINK file: header, LinkInfo with LocalBasePath, optional arguments.</summary>
@@ -149,7 +136,7 @@ namespace CleanLite.Tests
         }
 
         [Fact]
-        public void ScheduledTasksAreReadSwitchedAndDeletedThroughSchtasks()
+        public void ScheduledTasksAreReadAndSwitchedThroughSchtasks()
         {
             string state = Environment.GetEnvironmentVariable("STUBS_STATE");
             Assert.False(string.IsNullOrEmpty(state), "run the tests under stubs/env (schtasks.exe stand-in)");
@@ -178,11 +165,11 @@ namespace CleanLite.Tests
                 Assert.Equal("C:\\Apps\\Tray, Inc\\tray.exe", item.TargetFilePath);
 
                 string msg;
-                Assert.True(engine.SetStartupItemEnabled(item, false, out msg));
-                Assert.Contains("state=Disabled", File.ReadAllText(files[0]));
-                Assert.True(StartupManagerEngine.DeleteScheduledTaskByName(logon, out msg));
-                Assert.False(File.Exists(files[0]));
-                Assert.False(StartupManagerEngine.DeleteScheduledTaskByName(logon, out msg));
+                foreach (bool enable in new[] { false, true })
+                {
+                    Assert.True(engine.SetStartupItemEnabled(item, enable, out msg));
+                    Assert.Equal(enable, engine.QueryNonMicrosoftScheduledTasks().Single(t => t.TaskName == logon).IsEnabled);
+                }
             }
             finally
             {

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace CleanLite.Tests
 {
+    [Collection("Rules")]
     public class StoreTests
     {
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\CleanLiteStoreTest";

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace CleanLite.Tests
 {
+    [Collection("Rules")]
     public class UpdateTests
     {
         private volatile string _body;
