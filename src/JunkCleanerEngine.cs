@@ -104,6 +104,9 @@ namespace CleanLite
             List<string> patterns = (rule.patterns != null && rule.patterns.Count > 0)
                 ? rule.patterns
                 : new List<string> { "*.*" };
+            // A file matched by two patterns, such as "*.*" and "*.tmp", or reached from two
+            // paths, is added once.
+            HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (string rawPath in rule.paths)
             {
@@ -125,15 +128,13 @@ namespace CleanLite
                     {
                         try
                         {
-                            // A file matched by two patterns, such as "*.*" and "*.tmp", is added
-                            // once per pattern.
                             string[] files = Directory.GetFiles(dir, pattern);
                             foreach (string file in files)
                             {
                                 if (token.IsCancellationRequested) return;
                                 // Protected paths are filtered out here so they never reach
                                 // MatchedFiles.
-                                if (IsExcludedPath(file, rule.excludeNames) || !SafetyGuard.IsSafeToDeletePath(file, false, true)) continue;
+                                if (IsExcludedPath(file, rule.excludeNames) || !SafetyGuard.IsSafeToDeletePath(file, false, true) || !seen.Add(file)) continue;
                                 try
                                 {
                                     FileInfo info = new FileInfo(file);

@@ -11,6 +11,8 @@ namespace CleanLite
     {
         private RogueRuleConfig _rules;
         private UserCustomRules _userRules;
+        // Set when user_rules.json exists but could not be read; SaveUserRules then leaves it as it is.
+        private bool _userRulesUnreadable;
 
         // 本地保存的“手动反馈名单”文件路径（rules\user_rules.json）
         private static string UserRulesPath { get { return Path.Combine(Path.Combine(SafetyGuard.BaseDir, "rules"), "user_rules.json"); } }
@@ -23,6 +25,7 @@ namespace CleanLite
             // instance and then save it.
             if (_userRules != null) return _userRules;
 
+            _userRulesUnreadable = false;
             if (File.Exists(UserRulesPath))
             {
                 try
@@ -39,11 +42,11 @@ namespace CleanLite
                         _userRules = loaded;
                         return _userRules;
                     }
-                } catch { }
+                } catch (Exception ex) { _userRulesUnreadable = true; SafetyGuard.Log("USER_RULES_READ_FAIL", ex.Message); }
             }
 
-            // A missing or unparsable file gives empty lists, and the next SaveUserRules writes
-            // these over the file.
+            // A missing or unparsable file gives empty lists. SaveUserRules writes them only over
+            // a missing file, never over one that could not be read.
             _userRules = new UserCustomRules();
             return _userRules;
         }
@@ -53,9 +56,10 @@ namespace CleanLite
         {
             try
             {
-                // This writes the cached instance. Errors are swallowed, so if the write fails a
-                // mark still applies in memory for this session.
+                // This writes the cached instance. Errors are swallowed, so if the write fails, or
+                // the file could not be read, a mark still applies in memory for this session.
                 UserCustomRules rules = LoadUserRules();
+                if (_userRulesUnreadable) return;
                 string dir = Path.GetDirectoryName(UserRulesPath);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 JavaScriptSerializer ser = new JavaScriptSerializer();
@@ -473,10 +477,9 @@ namespace CleanLite
                 if (trusted && MatchesAny(signer, rules.trustedPublishers))
                 {
                     // A trusted valid signature sets the score to zero only when no keyword
-                    // matched. Otherwise the keyword and temp points stay, and the item can still
-                    // be Rogue.
-                    if (string.IsNullOrEmpty(matchedKeyword)) score = 0;
-                    ev.Clear();
+                    // matched. Otherwise the keyword and temp points stay with their evidence, and
+                    // the item can still be Rogue.
+                    if (string.IsNullOrEmpty(matchedKeyword)) { score = 0; ev.Clear(); }
                     ev.Add("正规厂商签名");
                 }
                 else if (string.IsNullOrEmpty(signer))

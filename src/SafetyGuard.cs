@@ -333,7 +333,7 @@ namespace CleanLite
                         {
                             // This returns true even though only part of the contents may be gone
                             // now. The rest is deleted at restart.
-                            ScheduleDirectoryFilesForReboot(dirPath);
+                            ScheduleDirectoryFilesForReboot(dirPath, true);
                             error = "部分文件被占用，已加入【下次重启自动删除】队列";
                             Log("REBOOT_DELETE_DIR", dirPath);
                             return true;
@@ -353,7 +353,7 @@ namespace CleanLite
             {
                 if (scheduleRebootIfLocked)
                 {
-                    ScheduleDirectoryFilesForReboot(dirPath);
+                    ScheduleDirectoryFilesForReboot(dirPath, sendToRecycleBin);
                     error = "部分文件被占用，已加入【下次重启自动删除】队列";
                     Log("REBOOT_DELETE_DIR", dirPath);
                     return true;
@@ -364,22 +364,28 @@ namespace CleanLite
         }
 
         /// <summary>
-        /// This works depth first. Files are deleted or queued before subfolders are processed, and
-        /// the folder itself is queued after its contents. The non-recursive Delete only succeeds
-        /// once the folder is empty. Errors while listing are swallowed.
+        /// This works depth first. Files are deleted (or recycled, when the recycle bin was asked
+        /// for) or queued before subfolders are processed, and the folder itself is queued after
+        /// its contents. The non-recursive Delete only succeeds once the folder is empty. Errors
+        /// while listing are swallowed.
         /// </summary>
-        private static void ScheduleDirectoryFilesForReboot(string dirPath)
+        private static void ScheduleDirectoryFilesForReboot(string dirPath, bool sendToRecycleBin)
         {
             try
             {
                 foreach (string f in Directory.GetFiles(dirPath))
                 {
+                    if (sendToRecycleBin)
+                    {
+                        if (!WinApi.SilentSendToRecycleBin(new string[] { f })) WinApi.ScheduleDeleteOnReboot(f);
+                        continue;
+                    }
                     try { File.Delete(f); }
                     catch { WinApi.ScheduleDeleteOnReboot(f); }
                 }
                 foreach (string d in Directory.GetDirectories(dirPath))
                 {
-                    ScheduleDirectoryFilesForReboot(d);
+                    ScheduleDirectoryFilesForReboot(d, sendToRecycleBin);
                 }
                 try { Directory.Delete(dirPath, false); }
                 catch { WinApi.ScheduleDeleteOnReboot(dirPath); }
@@ -414,9 +420,15 @@ namespace CleanLite
                 };
                 using (Process proc = Process.Start(psi))
                 {
-                    // The wait is capped at 5 seconds. Success is judged only by the .reg file
+                    // The wait is capped at 5 seconds; an export still running then is stopped and
+                    // its partly written file removed. Success is judged only by the .reg file
                     // existing, not by the exit code.
-                    proc.WaitForExit(5000);
+                    if (!proc.WaitForExit(5000))
+                    {
+                        proc.Kill();
+                        proc.WaitForExit();
+                        File.Delete(filePath);
+                    }
                 }
                 if (File.Exists(filePath))
                 {
@@ -465,7 +477,7 @@ namespace CleanLite
             }
 
             // 自动备份整个子树
-            BackupRegistryKey(fullRegPath);
+            string backupPath = BackupRegistryKey(fullRegPath);
 
             try
             {
@@ -474,6 +486,12 @@ namespace CleanLite
                 // The hive name is removed and the remaining parts are rejoined as the subkey
                 // path.
                 string subKey = string.Join("\\", parts, 1, parts.Length - 1);
+                // A key that still exists is deleted only once its backup file was written.
+                if (string.IsNullOrEmpty(backupPath))
+                {
+                    using (RegistryKey existing = root.OpenSubKey(subKey))
+                        if (existing != null) { error = "注册表备份失败，已取消删除"; Log("BLOCKED_REG", fullRegPath + " | " + error); return false; }
+                }
                 // false means a missing subkey raises no exception, so deleting a key that is
                 // already gone counts as success.
                 root.DeleteSubKeyTree(subKey, false);

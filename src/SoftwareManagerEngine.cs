@@ -215,6 +215,7 @@ namespace CleanLite
                     // return null, and then there is no wait at all.
                     proc.WaitForExit(600000); // 阻塞等待最多 10 分钟
                     Thread.Sleep(1500); // 确保残留进程释放
+                    proc.Dispose();
                 }
                 
                 message = "卸载程序已执行完毕，正在为你扫描可能遗留的文件与注册表残留...";

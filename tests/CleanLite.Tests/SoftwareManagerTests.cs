@@ -122,6 +122,34 @@ namespace CleanLite.Tests
         }
 
         [Fact]
+        public void RegistryKeyIsKeptWhenItsBackupFails()
+        {
+            // Without reg.exe on PATH the export cannot run, so no backup file is made.
+            string path = Environment.GetEnvironmentVariable("PATH"), key = @"Software\" + _id, run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+            try
+            {
+                SetValues(Registry.CurrentUser, key, "Theme", "dark");
+                SetValues(Registry.CurrentUser, run, _id, "/opt/" + _id + "/tray.exe");
+                var startup = new StartupManagerEngine();
+                StartupItem item = startup.LoadAllStartupItems().Single(i => i.Name == _id);
+                Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator.ToString(), path.Split(Path.PathSeparator).Where(d => !File.Exists(Path.Combine(d, "reg.exe")))));
+                string error;
+                Assert.False(SafetyGuard.SafeDeleteRegistryKey(@"HKCU\" + key, out error));
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(key)) Assert.NotNull(k);
+                Assert.False(startup.DeleteStartupItem(item, out error));
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run)) Assert.NotNull(k.GetValue(_id));
+                // A key that is already gone needs no backup.
+                Assert.True(SafetyGuard.SafeDeleteRegistryKey(@"HKCU\" + key + "_gone", out error));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Registry.CurrentUser.DeleteSubKeyTree(key, false);
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run, true)) k.DeleteValue(_id, false);
+            }
+        }
+
+        [Fact]
         public void EvaluateAppScoresKeywordsUninstallerTempFolderTrustAndUserMarks()
         {
             var rogue = new RogueDetectorEngine();
@@ -158,6 +186,12 @@ namespace CleanLite.Tests
                 RogueAssessment trust = eval("2345高速下载器弹窗版", "上海二三四五", Path.GetTempPath(), "");
                 Assert.Equal(RiskLevel.Safe, trust.Level);
                 Assert.Equal(0, trust.Score);
+
+                // A user_rules.json that cannot be read is kept as it is, not saved over with empty lists.
+                string unreadable = "{\"customRogueApps\":[\"" + markName + "\"";
+                File.WriteAllText(path, unreadable);
+                new RogueDetectorEngine().MarkAsUserTrusted("Other " + markName);
+                Assert.Equal(unreadable, File.ReadAllText(path));
             }
             finally
             {
