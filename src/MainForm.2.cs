@@ -16,7 +16,7 @@ namespace CleanLite
 {
     public partial class MainForm : Form
     {
-        private async void ScanAppsAsync(bool withDeepRogueAudit = false)
+        private async Task ScanAppsAsync(bool withDeepRogueAudit = false)
         {
             if (_isBusy) return;
             SetBusy(true, withDeepRogueAudit ? "scanning apps & auditing rogue behavior..." : "fast scanning installed applications...");
@@ -93,7 +93,7 @@ namespace CleanLite
                 {
                     MessageBox.Show("软件卸载完成，未检测到明显残留文件或注册表项！", "清理完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
-                ScanAppsAsync(false);
+                await ScanAppsAsync(false);
             }
             finally
             {
@@ -126,7 +126,7 @@ namespace CleanLite
                         string summary = string.Format("已清理 {0} 项。", done);
                         if (logs.Count > 0) summary += "\n\n" + string.Join("\n", logs.Take(8).ToArray());
                         MessageBox.Show(summary, "清理结果", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        ScanAppsAsync(false);
+                        await ScanAppsAsync(false);
                     }
                 }
             }
@@ -221,6 +221,10 @@ namespace CleanLite
                 {
                     OpenSelectedOfficialWebsite();
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("官网下载安装失败：" + ex.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
             {

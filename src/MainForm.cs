@@ -483,6 +483,10 @@ namespace CleanLite
                 SetStatus("cleaned " + summary.DeletedFiles + " files, freed " + FormatHelper.FormatBytes(summary.FreedBytes));
                 MessageBox.Show(_lblJunkSummary.Text, "清理完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
+            catch (Exception ex)
+            {
+                MessageBox.Show("清理出错：" + ex.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
             finally { SetBusy(false, null); }
         }
 
@@ -523,6 +527,10 @@ namespace CleanLite
                 // repaints with the new list.
                 _allApps = await Task.Run(work);
                 Invalidate();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("读取软件清单失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally { SetBusy(false, null); }
         }

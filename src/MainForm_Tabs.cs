@@ -64,6 +64,10 @@ namespace CleanLite
                 RenderRoguePageLists();
                 SetStatus("rogue analysis complete");
             }
+            catch (Exception ex)
+            {
+                MessageBox.Show("流氓体检失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
             finally
             {
                 SetBusy(false, null);

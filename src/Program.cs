@@ -511,7 +511,8 @@ namespace CleanLite
 
         private void BuildDriveUsageWidgets(List<DriveUsageInfo> drives)
         {
-            // All rows are rebuilt from the new report on every load.
+            // All rows are rebuilt from the new report on every load; the old ones are disposed.
+            foreach (Control old in _hwDrivesPanel.Controls.Cast<Control>().ToArray()) old.Dispose();
             _hwDrivesPanel.Controls.Clear();
 
             Label lblDHdr = new Label();

@@ -161,7 +161,7 @@ namespace CleanLite
 
             Panel header = CreatePageHeader("软件卸载管家", "默认不自动扫描以防低配卡顿。请点击右上角【开始扫描软件】读取已装程序。", out _lblAppSummary);
             _btnAppScan = UiTheme.CreatePrimaryButton("开始扫描软件", 126);
-            _btnAppScan.Click += (s, e) => ScanAppsAsync(false);
+            _btnAppScan.Click += async (s, e) => await ScanAppsAsync(false);
             header.Controls.Add(_btnAppScan);
             // The single scan button is kept flush with the header's right edge.
             header.Resize += (s, e) => { _btnAppScan.Location = new Point(header.Width - _btnAppScan.Width, UiTheme.S(6)); };
