@@ -77,7 +77,7 @@ namespace CleanLite
 
             _btnDiskScan = UiTheme.CreateSmallPrimaryButton("开始分析空间", 112);
             _btnDiskScan.Margin = new Padding(0, 0, UiTheme.S(8), UiTheme.S(4));
-            _btnDiskScan.Click += delegate { PerformScan_Async(); };
+            _btnDiskScan.Click += delegate { RunDiskScanAsync(); };
 
             _lblDiskSummary = new Label();
             _lblDiskSummary.Text = "";

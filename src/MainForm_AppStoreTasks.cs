@@ -178,8 +178,7 @@ namespace CleanLite
                 if (string.IsNullOrEmpty(url))
                 {
                     SetBusy(false, null);
-                    bool wa = _storeEngine.IsWingetAvailable();
-                    if (wa && !string.IsNullOrEmpty(app.wingetId))
+                    if (_storeEngine.IsWingetAvailable() && !string.IsNullOrEmpty(app.wingetId))
                     {
                         DialogResult useWinget = MessageBox.Show(
                             string.Format("【{0}】官方网站（{1}）采用动态防直链下载。\n\n是否改用【微软官方 Winget 源】从官网自动抓取校验并安装？\n（选“否”将直接打开软件官方网站下载页）", app.name, app.officialDomain),

@@ -224,17 +224,17 @@ namespace CleanLite
 
             // Items are placed at absolute y = top + pitch * i. A pitch of 52 against an item
             // height of 48 leaves a 4 gap.
-            int _navTop = UiTheme.S(6);        // 第一锚点
-            int _navPitch = UiTheme.S(52);     // 每项纵向间距
+            int navTop = UiTheme.S(6);        // 第一锚点
+            int navPitch = UiTheme.S(52);     // 每项纵向间距
             // The last argument is the page index handed to SwitchPage. It must match that
             // method's visibility checks and its labels array.
-            _navHome = CreateNavItem("硬件概览", "配置信息 · 磁盘状态", _navTop, 0);
-            _navJunk = CreateNavItem("垃圾清理", "临时文件 · 浏览器缓存", _navTop + _navPitch, 1);
-            _navApps = CreateNavItem("软件卸载", "已装程序 · 残留深清", _navTop + _navPitch * 2, 2);
-            _navStore = CreateNavItem("软件安装", "官网直链 · 零捆绑安装", _navTop + _navPitch * 3, 3);
-            _navRogue = CreateNavItem("流氓体检", "风险打分 · 主页劫持", _navTop + _navPitch * 4, 4);
-            _navStartup = CreateNavItem("开机启动项", "安全禁用 · 计划任务", _navTop + _navPitch * 5, 5);
-            _navToolbox = CreateNavItem("系统工具箱", "系统工具 · 空间分析", _navTop + _navPitch * 6, 6);
+            _navHome = CreateNavItem("硬件概览", "配置信息 · 磁盘状态", navTop, 0);
+            _navJunk = CreateNavItem("垃圾清理", "临时文件 · 浏览器缓存", navTop + navPitch, 1);
+            _navApps = CreateNavItem("软件卸载", "已装程序 · 残留深清", navTop + navPitch * 2, 2);
+            _navStore = CreateNavItem("软件安装", "官网直链 · 零捆绑安装", navTop + navPitch * 3, 3);
+            _navRogue = CreateNavItem("流氓体检", "风险打分 · 主页劫持", navTop + navPitch * 4, 4);
+            _navStartup = CreateNavItem("开机启动项", "安全禁用 · 计划任务", navTop + navPitch * 5, 5);
+            _navToolbox = CreateNavItem("系统工具箱", "系统工具 · 空间分析", navTop + navPitch * 6, 6);
 
             _navScrollPanel.Controls.Add(_navHome);
             _navScrollPanel.Controls.Add(_navJunk);

@@ -585,8 +585,8 @@ namespace CleanLite
                     pe.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     Rectangle rr = new Rectangle(0, 0, barHost.Width - 1, barHost.Height - 1);
                     // Half the bar height, with a minimum of 2, gives pill-shaped ends.
-                    int rrr = Math.Max(2, rr.Height / 2);
-                    using (GraphicsPath gp = UiTheme.CreateRoundedRect(rr, rrr))
+                    int radius = Math.Max(2, rr.Height / 2);
+                    using (GraphicsPath gp = UiTheme.CreateRoundedRect(rr, radius))
                     using (SolidBrush bg = new SolidBrush(Color.FromArgb(228, 232, 240)))
                     {
                         pe.Graphics.FillPath(bg, gp);
@@ -601,7 +601,7 @@ namespace CleanLite
                         int fillW = Math.Max(rr.Height, (int)Math.Round(rr.Width * (pctVal / 100.0)));
                         Rectangle fillRect = new Rectangle(0, 0, Math.Min(rr.Width, fillW), rr.Height);
                         Color fillColor = (pctVal >= 85) ? UiTheme.Danger : ((pctVal >= 70) ? UiTheme.Warning : UiTheme.AccentBlue);
-                        using (GraphicsPath fgp = UiTheme.CreateRoundedRect(fillRect, rrr))
+                        using (GraphicsPath fgp = UiTheme.CreateRoundedRect(fillRect, radius))
                         using (SolidBrush fb = new SolidBrush(fillColor))
                         {
                             pe.Graphics.FillPath(fb, fgp);

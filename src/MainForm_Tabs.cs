@@ -187,7 +187,7 @@ namespace CleanLite
         /// When silentIfBusy is false, this runs even during another operation. It never sets the
         /// busy state itself.
         /// </summary>
-        private async void RefreshHardwareReport_Async(bool silentIfBusy = false)
+        private async void RefreshHardwareReportAsync(bool silentIfBusy = false)
         {
             if (_isBusy && silentIfBusy) return;
             _lblHwSummary.Text = "正在读取本机实时硬件配置与磁盘分区容量...";
@@ -207,7 +207,7 @@ namespace CleanLite
         #endregion
 
         #region ---------- scan ----------
-        private async void PerformScan_Async()
+        private async void RunDiskScanAsync()
         {
             if (_isBusy) return;
 

@@ -159,16 +159,16 @@ namespace CleanLite
                 var apps = sw.LoadInstalledApps();
                 // One snapshot is built up front and shared by every app evaluation below.
                 RogueDetectorEngine.SystemAuditSnapshot snap = rogue.BuildSnapshot(startup);
-                int rc = 0, cc = 0;
+                int rogueCount = 0, cautionCount = 0;
                 foreach (var app in apps)
                 {
                     app.Risk = rogue.EvaluateApp(app, snap);
-                    if (app.Risk.Level == RiskLevel.Rogue) rc++;
-                    else if (app.Risk.Level == RiskLevel.Caution) cc++;
+                    if (app.Risk.Level == RiskLevel.Rogue) rogueCount++;
+                    else if (app.Risk.Level == RiskLevel.Caution) cautionCount++;
                 }
                 // Safe is the remainder. For example, 120 apps with 3 Rogue and 7 Caution gives
                 // Safe=110.
-                Console.WriteLine($"PASS: SoftwareManager found {apps.Count} apps (Rogue={rc}, Caution={cc}, Safe={apps.Count-rc-cc}).");
+                Console.WriteLine($"PASS: SoftwareManager found {apps.Count} apps (Rogue={rogueCount}, Caution={cautionCount}, Safe={apps.Count-rogueCount-cautionCount}).");
 
                 // 4. Rogue Detector synthetic rogue test
                 var syntheticRogue = new InstalledApp

@@ -317,7 +317,7 @@ namespace CleanLite
             }
 
             // ---------- 深度驻留特征识别 ----------
-            int regCount = 0;
+            int startupCount = 0;
             int taskCount = 0;
             int svcCount = 0;
 
@@ -328,7 +328,7 @@ namespace CleanLite
                 foreach (StartupItem item in snapshot.StartupItems)
                 {
                     if (item.IsEnabled && !string.IsNullOrEmpty(item.TargetFilePath) && item.TargetFilePath.StartsWith(installPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                        regCount++;
+                        startupCount++;
                 }
 
                 foreach (ScheduledTaskInfo task in snapshot.ScheduledTasks)
@@ -354,19 +354,19 @@ namespace CleanLite
                 ass.Evidences.Add(string.Format("检测到 {0} 个后台计划任务定时拉起该软件", taskCount));
             }
 
-            // Run keys plus services add 22, or 5 if trusted. Run keys alone add 10, or 0 if
-            // trusted. Services alone add 10, or nothing if trusted.
-            if (regCount > 0 && svcCount > 0)
+            // Startup entries plus services add 22, or 5 if trusted. Startup entries alone add 10,
+            // or 0 if trusted. Services alone add 10, or nothing if trusted.
+            if (startupCount > 0 && svcCount > 0)
             {
                 int comboScore = isTrustedVendor ? 5 : 22;
                 score += comboScore;
-                ass.Evidences.Add(string.Format("同时挂载了开机自启（{0}项）与后台系统服务（{1}项），常驻驻留较强", regCount, svcCount));
+                ass.Evidences.Add(string.Format("同时挂载了开机自启（{0}项）与后台系统服务（{1}项），常驻驻留较强", startupCount, svcCount));
             }
-            else if (regCount > 0)
+            else if (startupCount > 0)
             {
-                int regScore = isTrustedVendor ? 0 : 10;
-                score += regScore;
-                ass.Evidences.Add(string.Format("存在 {0} 项开机自动启动项", regCount));
+                int startupScore = isTrustedVendor ? 0 : 10;
+                score += startupScore;
+                ass.Evidences.Add(string.Format("存在 {0} 项开机自动启动项", startupCount));
             }
             else if (svcCount > 0 && !isTrustedVendor)
             {
@@ -471,10 +471,10 @@ namespace CleanLite
 
             if (!string.IsNullOrEmpty(item.TargetFilePath) && File.Exists(item.TargetFilePath))
             {
-                bool trusted;
+                bool signatureValid;
                 string signer;
-                WinApi.InspectDigitalSignature(item.TargetFilePath, out trusted, out signer);
-                if (trusted && MatchesAny(signer, rules.trustedPublishers))
+                WinApi.InspectDigitalSignature(item.TargetFilePath, out signatureValid, out signer);
+                if (signatureValid && MatchesAny(signer, rules.trustedPublishers))
                 {
                     // A trusted valid signature sets the score to zero only when no keyword
                     // matched. Otherwise the keyword and temp points stay with their evidence, and

@@ -63,12 +63,12 @@ namespace CleanLite
             string music = NormalizePath(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic));
             // This is the profile's parent. For C:\Users\x it is C:\Users, so the folder holding
             // all profiles cannot be deleted as a whole.
-            string userDrive = string.IsNullOrEmpty(userProfile) ? "" : NormalizePath(Path.GetDirectoryName(userProfile));
+            string usersRoot = string.IsNullOrEmpty(userProfile) ? "" : NormalizePath(Path.GetDirectoryName(userProfile));
             string selfDir = NormalizePath(BaseDir);
 
             string[] exact = new string[] {
                 win, sys, prog, prog86, progData, userProfile, roaming, local,
-                desktop, documents, pictures, videos, music, userDrive, selfDir,
+                desktop, documents, pictures, videos, music, usersRoot, selfDir,
                 NormalizePath(Path.Combine(userProfile, "Downloads"))
             };
 
@@ -119,11 +119,11 @@ namespace CleanLite
         }
 
         /// <summary>判断某个路径是否可以安全删除。</summary>
-        /// <param name="allowSubdirOfProtectedUserFolders">
+        /// <param name="allowTopLevelDirectory">
         /// 若为 true，允许删除位于盘符下一级的目录（例如 D:\旧文件夹）。
         /// 受保护的目录本身及其保护范围仍不可删除。
         /// </param>
-        public static bool IsSafeToDeletePath(string path, bool isDirectory, bool allowSubdirOfProtectedUserFolders)
+        public static bool IsSafeToDeletePath(string path, bool isDirectory, bool allowTopLevelDirectory)
         {
             string norm = NormalizePath(path);
             if (string.IsNullOrEmpty(norm)) return false;
@@ -150,7 +150,7 @@ namespace CleanLite
             string[] segs = norm.Split('\\');
             if (isDirectory && segs.Length <= 2)
             {
-                if (!allowSubdirOfProtectedUserFolders) return false;
+                if (!allowTopLevelDirectory) return false;
             }
 
             return true;

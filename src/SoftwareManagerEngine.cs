@@ -157,12 +157,12 @@ namespace CleanLite
             {
                 // Paths containing msiexec are skipped, because msiexec is not the product's own
                 // executable.
-                string cmd = WinApi.ExtractExePathFromCommand(app.UninstallString);
-                if (!string.IsNullOrEmpty(cmd) && cmd.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) &&
-                    cmd.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) < 0 &&
-                    File.Exists(cmd))
+                string exePath = WinApi.ExtractExePathFromCommand(app.UninstallString);
+                if (!string.IsNullOrEmpty(exePath) && exePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) &&
+                    exePath.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) < 0 &&
+                    File.Exists(exePath))
                 {
-                    return cmd;
+                    return exePath;
                 }
             }
 
@@ -310,11 +310,11 @@ namespace CleanLite
             }
 
             // 3. 注册表残留
-            string regHive = app.RegistryHive + "\\" + app.RegistrySubKey;
+            string uninstallKeyPath = app.RegistryHive + "\\" + app.RegistrySubKey;
             if (RegistryKeyExists(app.RegistryHive, app.RegistrySubKey))
             {
                 // Reports the program's own uninstall entry if it still exists after uninstalling.
-                residuals.Add(new ResidualItem { Kind = ResidualKind.RegistryKey, PathOrKey = regHive, Detail = "卸载列表残留注册表项" });
+                residuals.Add(new ResidualItem { Kind = ResidualKind.RegistryKey, PathOrKey = uninstallKeyPath, Detail = "卸载列表残留注册表项" });
             }
 
             foreach (var token in tokens)

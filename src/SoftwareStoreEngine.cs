@@ -69,10 +69,10 @@ namespace CleanLite
                     foreach (var kw in app.matchInstalledKeywords)
                     {
                         if (string.IsNullOrEmpty(kw)) continue;
-                        foreach (var i in installed)
+                        foreach (var installedApp in installed)
                         {
-                            if (!string.IsNullOrEmpty(i.DisplayName) &&
-                                i.DisplayName.IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (!string.IsNullOrEmpty(installedApp.DisplayName) &&
+                                installedApp.DisplayName.IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 isInst = true; break;
                             }
