@@ -251,8 +251,7 @@ namespace CleanLite
                             {
                                 if (File.Exists(file))
                                 {
-                                    long size = new FileInfo(file).Length;
-                                    sizes[file] = size;
+                                    sizes[file] = new FileInfo(file).Length;
                                     batch.Add(file);
                                 }
                             }

@@ -387,11 +387,9 @@ namespace CleanLite
             _btnJunkClean.Enabled = false;
             try
             {
-                Func<List<JunkScanItem>> work = new Func<List<JunkScanItem>>(DoJunkScan);
                 // After the await, execution resumes on the UI thread, so the list view and labels
                 // below are updated directly.
-                List<JunkScanItem> items = await Task.Run(work);
-                _junkItems = items;
+                _junkItems = await Task.Run(() => DoJunkScan());
 
                 _lvJunk.BeginUpdate();
                 _lvJunk.Items.Clear();

@@ -22,8 +22,7 @@ namespace CleanLite
             SetBusy(true, withDeepRogueAudit ? "scanning apps & auditing rogue behavior..." : "fast scanning installed applications...");
             try
             {
-                List<InstalledApp> apps = await Task.Run(() => _softwareEngine.ScanInstalledApps(_startupEngine, withDeepRogueAudit));
-                _allApps = apps;
+                _allApps = await Task.Run(() => _softwareEngine.ScanInstalledApps(_startupEngine, withDeepRogueAudit));
                 RenderAppList();
                 if (withDeepRogueAudit)
                 {
@@ -171,8 +170,7 @@ namespace CleanLite
                 string url = await Task.Run(() =>
                 {
                     string resolvedExplain;
-                    string resolved = _storeEngine.ResolveOfficialDownloadUrl(app, out resolvedExplain);
-                    return resolved;
+                    return _storeEngine.ResolveOfficialDownloadUrl(app, out resolvedExplain);
                 });
 
                 if (string.IsNullOrEmpty(url))

@@ -129,9 +129,8 @@ namespace CleanLite
         {
             try
             {
-                string appPath = Application.ExecutablePath;
                 ProcessStartInfo psi = new ProcessStartInfo();
-                psi.FileName = appPath;
+                psi.FileName = Application.ExecutablePath;
                 // Verb "runas" only takes effect through the shell, so UseShellExecute has to stay
                 // true.
                 psi.UseShellExecute = true;
@@ -268,8 +267,7 @@ namespace CleanLite
                 if (_lastHwReport == null) return;
                 try
                 {
-                    string txt = _lastHwReport.ToPlainText();
-                    Clipboard.SetText(txt);
+                    Clipboard.SetText(_lastHwReport.ToPlainText());
                     SetStatus("已复制本机完整硬件配置到剪贴板");
                     MessageBox.Show("已将本机完整硬件配置复制到剪贴板，可直接粘贴发送！", "复制成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }

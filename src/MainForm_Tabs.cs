@@ -82,8 +82,7 @@ namespace CleanLite
             SetBusy(true, "scanning startup entries & logon tasks...");
             try
             {
-                var list = await Task.Run(() => DoStartupScan());
-                _allStartups = list;
+                _allStartups = await Task.Run(() => DoStartupScan());
                 RenderStartupList();
 
                 int enabled = _allStartups.Count(i => i.IsEnabled);

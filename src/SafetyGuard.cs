@@ -216,8 +216,7 @@ namespace CleanLite
             {
                 if (sendToRecycleBin)
                 {
-                    bool moved = WinApi.SilentSendToRecycleBin(new string[] { filePath });
-                    if (!moved)
+                    if (!WinApi.SilentSendToRecycleBin(new string[] { filePath }))
                     {
                         if (scheduleRebootIfLocked && WinApi.ScheduleDeleteOnReboot(filePath))
                         {

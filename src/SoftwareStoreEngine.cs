@@ -127,8 +127,7 @@ namespace CleanLite
                         Match m = Regex.Match(html, app.directUrlPattern, RegexOptions.IgnoreCase);
                         if (m.Success)
                         {
-                            string matched = m.Value.Trim();
-                            string finalUrl = CombineOfficialUrl(app.downloadPageUrl, matched);
+                            string finalUrl = CombineOfficialUrl(app.downloadPageUrl, m.Value.Trim());
                             if (IsValidHttpUrl(finalUrl))
                             {
                                 app.ResolvedUrl = finalUrl;
@@ -162,8 +161,7 @@ namespace CleanLite
             try
             {
                 Uri baseUri = new Uri(basePageUrl);
-                Uri full = new Uri(baseUri, matched);
-                return full.AbsoluteUri;
+                return new Uri(baseUri, matched).AbsoluteUri;
             }
             catch { return "https://" + matched.TrimStart('/'); }
         }
@@ -265,8 +263,7 @@ namespace CleanLite
             }
             try
             {
-                Uri u = new Uri(finalUrl);
-                string name = Path.GetFileName(u.AbsolutePath);
+                string name = Path.GetFileName(new Uri(finalUrl).AbsolutePath);
                 if (!string.IsNullOrEmpty(name) && (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)))
                     return SanitizeFileName(name);
             }
@@ -318,7 +315,7 @@ namespace CleanLite
             get
             {
                 if (TotalBytes <= 0) return 0;
-                return (int)Math.Min(100, Math.Round((double)UsedBytes * 100.0 / TotalBytes));
+                return (int)Math.Min(100, Math.Round(UsedBytes * 100.0 / TotalBytes));
             }
         }
     }

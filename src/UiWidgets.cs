@@ -400,7 +400,7 @@ namespace CleanLite
                 // collapse at small values, and it is capped at the full width. With a 299 px
                 // wide, 11 px high track, 1% gives 3 px, which is raised to 11, and 40% gives 120
                 // px.
-                int fillW = Math.Max(fullRect.Height, (int)Math.Round((double)fullRect.Width * (_value / 100.0)));
+                int fillW = Math.Max(fullRect.Height, (int)Math.Round(fullRect.Width * (_value / 100.0)));
                 fillW = Math.Min(fullRect.Width, fillW);
                 Rectangle fillRect = new Rectangle(0, 0, fillW, fullRect.Height);
 
