@@ -199,7 +199,7 @@ namespace CleanLite
             _btnRogueScan.Enabled = !busy;
             _btnStartupScan.Enabled = !busy;
 
-            Cursor = busy ? Cursors.Default : Cursors.Default;
+            Cursor = Cursors.Default;
         }
 
         private void SetStatus(string text)
@@ -449,7 +449,6 @@ namespace CleanLite
             }
 
             SetBusy(true, "正在读取本机硬件配置…");
-            _lblStatus.Text = "正在读取本机硬件配置…";
 
             try
             {

@@ -107,7 +107,7 @@ namespace CleanLite
         #endregion
 
         #region ---------- update helpers ----------
-        private async void BtnCheckUpdates_Click(object? sender, EventArgs? e)
+        private async void BtnCheckUpdates_Click(object sender, EventArgs e)
         {
             if (_isBusy) return;
             SetBusy(true, "正在连接落影官方更新源检查规则库与新版本...");

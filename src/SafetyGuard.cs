@@ -129,7 +129,7 @@ namespace CleanLite
             if (string.IsNullOrEmpty(norm)) return false;
 
             // 根目录保护
-            if (norm.Length <= 3 || (norm.Length == 2 && norm[1] == ':')) return false;
+            if (norm.Length <= 3) return false;
 
             if (ProtectedExactPaths.Contains(norm)) return false;
 
